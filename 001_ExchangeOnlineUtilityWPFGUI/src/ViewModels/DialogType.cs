@@ -1,0 +1,7 @@
+namespace ExchangeOnlineUtilityWPFGUI.ViewModels;
+
+public enum DialogType
+{
+    Query,
+    Error
+}

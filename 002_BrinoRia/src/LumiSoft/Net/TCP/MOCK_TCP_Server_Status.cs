@@ -1,0 +1,36 @@
+using System.Net.Sockets;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+
+namespace LumiSoft.Net.TCP
+{
+    #region enum MOCK_TCP_Server_Status
+
+    /// <summary>
+    ///  MOCK TCP Server Status Enumerates...
+    /// </summary>
+    public enum MOCK_TCP_Server_Status
+    {
+        /// <summary>
+        ///  SUCCESS
+        /// </summary>
+        SUCCESS, // probably not useful but allows the return value can be the same...
+
+        /// <summary>
+        ///  HOSTNAME
+        /// </summary>
+        ERROR_HOSTNAME,
+
+        /// <summary>
+        ///  PORT
+        /// </summary>
+        ERROR_PORT,
+
+        /// <summary>
+        ///  ERROR OTHER
+        /// </summary>
+        ERROR_OTHER
+    }
+
+    #endregion
+}
