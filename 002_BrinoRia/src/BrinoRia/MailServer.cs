@@ -126,7 +126,7 @@ namespace BrinoRia
                     List<IPBindInfo> pBindList = new List<IPBindInfo>();
                     if (resolveAddress)
                     {
-                        if (_pop3Mode == MailServerSecurityMode.Plain)
+                        if (_pop3Mode == MailServerSecurityMode.None)
                         {
                             foreach (IPAddress ip in resolved)
                             {
@@ -153,7 +153,7 @@ namespace BrinoRia
                         //IP address is valid, use it
                         IPAddress ipAddress = IPAddress.Parse(_serverAddress);
 
-                        if (_pop3Mode == MailServerSecurityMode.Plain)
+                        if (_pop3Mode == MailServerSecurityMode.None)
                         {
                             IPBindInfo bi = new IPBindInfo(hostName, BindInfoProtocol.TCP, ipAddress, _pop3Port);
                             pBindList.Add(bi);
@@ -176,7 +176,7 @@ namespace BrinoRia
                     MOCK_TCP_Server_Status pStartStatus = _pop3Server.GetStartStatus();
 
                     _logger.LogError($"POP3 server status: {pStartStatus}");
-                    if (pStartStatus != MOCK_TCP_Server_Status.OK)
+                    if (pStartStatus != MOCK_TCP_Server_Status.SUCCESS)
                     {
                         _logger.LogError("Error starting POP3 server");
                         switch (pStartStatus)
@@ -211,7 +211,7 @@ namespace BrinoRia
                     List<IPBindInfo> sBindList = new List<IPBindInfo>();
                     if (resolveAddress)
                     {
-                        if (_smtpMode == MailServerSecurityMode.Plain)
+                        if (_smtpMode == MailServerSecurityMode.None)
                         {
                             foreach (IPAddress ip in resolved)
                             {
@@ -238,7 +238,7 @@ namespace BrinoRia
                     {
                         //IP address is valid, use it
                         IPAddress ipAddress = IPAddress.Parse(_serverAddress);
-                        if (_smtpMode == MailServerSecurityMode.Plain)
+                        if (_smtpMode == MailServerSecurityMode.None)
                         {
                             IPBindInfo bi = new IPBindInfo(hostName, BindInfoProtocol.TCP, ipAddress, _smtpPort);
                             sBindList.Add(bi);
@@ -261,7 +261,7 @@ namespace BrinoRia
                     MOCK_TCP_Server_Status sStartStatus = _smtpServer.GetStartStatus();
 
                     _logger.LogError($"SMTP server status: {sStartStatus}");
-                    if (sStartStatus != MOCK_TCP_Server_Status.OK)
+                    if (sStartStatus != MOCK_TCP_Server_Status.SUCCESS)
                     {
                         _logger.LogError("Error starting SMTP server");
                         StopPOP3Server();

@@ -5,9 +5,9 @@ namespace BrinoRia.Interfaces
         Task<bool> Initialize();
 
         /// <summary>
-        /// The result may be null, so callers must check it before use.
+        /// The result is never null; registrationStatus tells whether the sign-in succeeded.
         /// </summary>
-        public Task<RegisteredUser?> RegisterUser();
+        public Task<RegisteredUser> RegisterUser();
 
         public Task<bool> DeleteUsers(List<string> users);
     }
