@@ -311,6 +311,7 @@ namespace BrinoRia
 
             e.Session.Started += new EventHandler<POP3_e_Started>(Pop3Server_Session_Started);
             e.Session.Authenticate += new EventHandler<POP3_e_Authenticate>(Pop3Server_Session_Authenticate);
+            e.Session.MailboxCommand += new EventHandler<POP3_e_MailboxCommand>(Pop3Server_Session_MailboxCommand);
         }
 
         private static int MAX_SNMP_GET_RETRIES = 4;
@@ -344,6 +345,77 @@ namespace BrinoRia
         private static void Pop3Server_Session_Authenticate(object sender, POP3_e_Authenticate e)
         {
             e.IsAuthenticated = Authenticate(((POP3_Session)sender).RemoteEndPoint.Address, e.User, e.Password);
+        }
+
+        /// <summary>
+        /// Answers a signed-in printer's mailbox commands from the user's Microsoft 365 mailbox.
+        /// The relay client numbers messages from 0, POP3 from 1.
+        /// </summary>
+        private static void Pop3Server_Session_MailboxCommand(object sender, POP3_e_MailboxCommand e)
+        {
+            POP3_Session session = (POP3_Session)sender;
+            string user = session.AuthenticatedUserIdentity.Name;
+            if (!session.Tags.ContainsKey("RelayClient"))
+            {
+                session.Tags["RelayClient"] = new MicrosoftOauthPOP3RelayClient();
+            }
+            MicrosoftOauthPOP3RelayClient relay = (MicrosoftOauthPOP3RelayClient)session.Tags["RelayClient"];
+            int index = -1;
+            if (e.Arguments.Length > 0 && (!int.TryParse(e.Arguments[0], out index) || --index < 0))
+            {
+                e.Response = "-ERR No such message";
+                return;
+            }
+
+            switch (e.Command)
+            {
+                case "STAT":
+                    (bool statOk, int count, long size) = relay.STAT(user).GetAwaiter().GetResult();
+                    e.Response = statOk ? $"+OK {count} {size}" : "-ERR Mailbox not available";
+                    break;
+                case "LIST":
+                    if (index < 0)
+                    {
+                        (bool listOk, int listCount, long listSize, Dictionary<int, long> sizes) = relay.LIST(user).GetAwaiter().GetResult();
+                        e.Response = listOk ? $"+OK {listCount} messages ({listSize} octets)" : "-ERR Mailbox not available";
+                        e.Lines = sizes.Select(m => $"{m.Key + 1} {m.Value}").ToList();
+                    }
+                    else
+                    {
+                        (bool oneOk, long oneSize) = relay.LISTSingleMail(index, user).GetAwaiter().GetResult();
+                        e.Response = oneOk ? $"+OK {index + 1} {oneSize}" : "-ERR No such message";
+                    }
+                    break;
+                case "UIDL":
+                    if (index < 0)
+                    {
+                        (bool uidlOk, int uidlCount, int uidlSize, Dictionary<int, string> uids) = relay.UIDL(user).GetAwaiter().GetResult();
+                        e.Response = uidlOk ? "+OK" : "-ERR Mailbox not available";
+                        e.Lines = uids.Select(m => $"{m.Key + 1} {m.Value}").ToList();
+                    }
+                    else
+                    {
+                        (bool oneOk, string uid) = relay.UIDLSingleMail(index, user).GetAwaiter().GetResult();
+                        e.Response = oneOk ? $"+OK {index + 1} {uid}" : "-ERR No such message";
+                    }
+                    break;
+                case "RETR":
+                    (bool retrOk, Stream message, long messageSize) = relay.RETR(index, user).GetAwaiter().GetResult();
+                    e.Response = retrOk ? $"+OK {messageSize} octets" : "-ERR No such message";
+                    e.Data = retrOk ? message : null;
+                    break;
+                case "TOP":
+                    (bool topOk, Stream headers) = relay.TOP(index, user).GetAwaiter().GetResult();
+                    e.Response = topOk ? "+OK" : "-ERR No such message";
+                    e.Data = topOk ? headers : null;
+                    break;
+                case "DELE":
+                    e.Response = relay.DELE(index, user).GetAwaiter().GetResult() ? $"+OK Message {index + 1} deleted" : "-ERR No such message";
+                    break;
+                case "QUIT":
+                    relay.QUIT();
+                    break;
+            }
         }
 
         private static void SmtpServer_SessionCreated(object sender, TCP_ServerSessionEventArgs<SMTP_Session> e)
@@ -414,8 +486,48 @@ namespace BrinoRia
             }
         }
 
+        /// <summary>
+        /// Opens the relay to Microsoft 365 as the signed-in user. Without a relay no stream is
+        /// handed on, and the session refuses the message.
+        /// </summary>
         private static void SmtpServer_Session_GetMessageStream(object sender, SMTP_e_Message e)
         {
+            SMTP_Session session = (SMTP_Session)sender;
+            MicrosoftOauthSMTPRelayClient relay = new MicrosoftOauthSMTPRelayClient();
+            Dictionary<string, SMTP_RcptTo> rcptTos = new Dictionary<string, SMTP_RcptTo>();
+            foreach (SMTP_RcptTo rcptTo in session.To)
+            {
+                rcptTos[rcptTo.Mailbox] = rcptTo;
+            }
+            relay.SetMicrosoftUsername(session.AuthenticatedUserIdentity?.Name);
+            if (session.AuthenticatedUserIdentity == null || !relay.SetAccessToken().GetAwaiter().GetResult() || !relay.Connect() || !relay.Authenticate() || !relay.BeginDataRelay(rcptTos))
+            {
+                _logger.LogError("Could not start relaying the message to Microsoft 365.");
+                relay.Dispose();
+                return;
+            }
+
+            // The session writes the message itself; the relay sends DATA as is, so lines that
+            // start with a dot get another one.
+            bool lineStart = true;
+            NotifyingMemoryStream stream = new NotifyingMemoryStream();
+            stream.DataWritten += delegate (byte[] buffer, int offset, int count)
+            {
+                List<byte> data = new List<byte>(count + 8);
+                for (int i = offset; i < offset + count; i++)
+                {
+                    if (lineStart && buffer[i] == '.')
+                    {
+                        data.Add((byte)'.');
+                    }
+                    data.Add(buffer[i]);
+                    lineStart = buffer[i] == '\n';
+                }
+                relay.SendBufferedData(data.ToArray(), data.Count);
+            };
+            session.Tags["MessageStream"] = stream;
+            session.Tags["RelayClient"] = relay;
+            e.Stream = stream;
         }
 
         private static void SmtpServer_Session_MessageStoringCanceled(object sender, EventArgs e)
@@ -426,6 +538,7 @@ namespace BrinoRia
             {
                 // Get message stream from session tags
                 ((IDisposable)session.Tags["MessageStream"]).Dispose();
+                ((IDisposable)session.Tags["RelayClient"]).Dispose();
             }
             catch
             {
@@ -434,7 +547,16 @@ namespace BrinoRia
 
         private static void SmtpServer_Session_MessageStoringCompleted(object sender, SMTP_e_MessageStored e)
         {
-
+            SMTP_Session session = (SMTP_Session)sender;
+            MicrosoftOauthSMTPRelayClient relay = (MicrosoftOauthSMTPRelayClient)session.Tags["RelayClient"];
+            if (!relay.CloseData() || !relay.CloseConnection())
+            {
+                _logger.LogError("Relaying the message to Microsoft 365 failed.");
+                e.Reply = new SMTP_Reply(554, "Transaction failed: the message could not be relayed.");
+            }
+            relay.Dispose();
+            session.Tags.Remove("RelayClient");
+            session.Tags.Remove("MessageStream");
         }
 
         private static bool Authenticate(IPAddress ip, string username, string password)
