@@ -1,0 +1,56 @@
+using BrinoRia;
+using BrinoRia.Enums;
+using Xunit;
+
+namespace ExchangeOnlineUtility.Tests;
+
+public class LoggerTests
+{
+    private static string Unique() => "t" + Guid.NewGuid().ToString("N")[..12];
+
+    [Fact]
+    public void LevelFilterDropsMoreVerboseEntries()
+    {
+        var logger = new Logger(Unique());
+        logger.LogDebug("debug-entry");
+        logger.LogInformation("info-entry");
+        logger.SetLoggingLevel(LogLevels.Error);
+        logger.LogWarning("warning-entry");
+        logger.LogError("error-entry");
+        string text = File.ReadAllText(logger.LogLocation);
+        Assert.DoesNotContain("debug-entry", text);
+        Assert.Contains("info-entry", text);
+        Assert.DoesNotContain("warning-entry", text);
+        Assert.Contains("error-entry", text);
+    }
+
+    [Theory]
+    [InlineData("sync.txt", "sync.log")]
+    [InlineData("a.b.c", "a.log")]
+    [InlineData("x.log", "x.log")]
+    [InlineData(null, "current.log")]
+    [InlineData("", "current.log")]
+    public void SetLogFileNameAppliesTheNameRule(string? name, string expected)
+    {
+        var logger = new Logger("current");
+        logger.SetLogFileName(name);
+        Assert.Equal(expected, Path.GetFileName(logger.LogLocation));
+    }
+
+    [Fact]
+    public void LogPast20MBIsMovedToBackup()
+    {
+        string name = Unique();
+        var logger = new Logger(name);
+        string live = logger.LogLocation;
+        using (var stream = File.Create(live))
+            stream.SetLength(20971521);
+        logger.LogInformation("fresh-entry");
+        // The library joins the backup path with a backslash, also on Linux.
+        string backup = $"{Path.GetDirectoryName(live)}\\{name}_prev0.log";
+        Assert.Equal(20971521, new FileInfo(backup).Length);
+        Assert.Contains("fresh-entry", File.ReadAllText(live));
+        Assert.True(new FileInfo(live).Length < 1024);
+        File.Delete(backup);
+    }
+}
