@@ -1,4 +1,5 @@
 using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Extensibility;
 using Microsoft.Identity.Client.Extensions.Msal;
 using System;
 using System.Collections.Generic;
@@ -38,6 +39,13 @@ namespace BrinoRia
 
         private static Logger _logger = new Logger("libMsAuthCache");
 
+        /// <summary>
+        /// Used only when set (the tests point MSAL's HTTP and browser at a stand-in); left null,
+        /// MSAL talks to Microsoft.
+        /// </summary>
+        internal static IMsalHttpClientFactory HttpClientFactory = null;
+        internal static ICustomWebUi CustomWebUi = null;
+
         public static IPublicClientApplication App { get { return _app; } }
 
         public static async Task<bool> InitializeCache()
@@ -46,10 +54,11 @@ namespace BrinoRia
             // true without doing anything.
             if (_app == null)
             {
-                _app = PublicClientApplicationBuilder.Create(APP_CLIENT_ID)
+                PublicClientApplicationBuilder appBuilder = PublicClientApplicationBuilder.Create(APP_CLIENT_ID)
                     .WithAuthority(AzureCloudInstance.AzurePublic, "common")
-                    .WithRedirectUri("http://localhost")
-                    .Build();
+                    .WithRedirectUri("http://localhost");
+                if (HttpClientFactory != null) appBuilder = appBuilder.WithHttpClientFactory(HttpClientFactory);
+                _app = appBuilder.Build();
                 _cacheHelper = await CreateCacheHelperAsync().ConfigureAwait(false);
                 // Binds the file cache to the user token cache, so accounts and tokens persist
                 // across restarts.
@@ -58,11 +67,11 @@ namespace BrinoRia
             return true;
         }
 
-        public static async Task<(bool success, string username, string? accesstoken, string? refreshtoken)> AddUserToCache()
+        public static async Task<(bool success, string email, string firstName, string lastName)> AddUserToCache()
         {
-            (bool success, string username, string? accesstoken, string? refreshtoken) authInfo = await MicrosoftInteractiveOauth2Login();
+            (bool success, string email, string firstName, string lastName) authInfo = await MicrosoftInteractiveOauth2Login();
 
-            return new (authInfo.success, authInfo.username, authInfo.accesstoken, authInfo.refreshtoken);
+            return new (authInfo.success, authInfo.email, authInfo.firstName, authInfo.lastName);
         }
         public static async Task<bool> DeleteUsersFromCache(List<string> users)
         {
@@ -89,11 +98,12 @@ namespace BrinoRia
                 var helper = await MsalCacheHelper.CreateAsync(storageProperties).ConfigureAwait(false);
 
                 // Throws MsalCachePersistenceException if protected storage cannot be written or
-                // read back, which sends us to the fallback.
+                // read back (on Linux CreateAsync already throws ArgumentNullException, as no
+                // keyring is set up); either sends us to the fallback.
                 helper.VerifyPersistence();
                 return helper;
             }
-            catch (MsalCachePersistenceException ex)
+            catch (Exception ex) when (ex is MsalCachePersistenceException || ex is ArgumentNullException)
             {
                 _logger.LogException(ex);
 
@@ -107,11 +117,9 @@ namespace BrinoRia
                 return helper;
             }
         }
-        private static async Task<(bool success, string username, string? accesstoken, string? refreshtoken)> MicrosoftInteractiveOauth2Login()
+        private static async Task<(bool success, string email, string firstName, string lastName)> MicrosoftInteractiveOauth2Login()
         {
             string strusername;
-            string? straccesstoken = null;
-            string? strrefreshtoken = null;
 
             cancellationtoken = new CancellationTokenSource();
 
@@ -128,6 +136,7 @@ namespace BrinoRia
             AcquireTokenInteractiveParameterBuilder builder = _app.AcquireTokenInteractive(AZURE_APP_SCOPE);
 
             builder = builder.WithPrompt(Prompt.SelectAccount);
+            if (CustomWebUi != null) builder = builder.WithCustomWebUi(CustomWebUi);
             
             // Throws if the user cancels, the timer cancels the token, or sign-in fails. The timer
             // is not stopped on those paths.
@@ -141,17 +150,15 @@ namespace BrinoRia
                 {
                     if (principal.Claims != null)
                     {
-                        // The username returned is the "name" claim value, while cache lookups
-                        // compare IAccount.Username. Without a "name" claim this reports failure
-                        // even though tokens were obtained.
+                        // The email returned is the account's Username, which cache lookups compare;
+                        // first and last name come from the "name" claim. Without a "name" claim
+                        // this reports failure even though tokens were obtained.
                         var name = principal.Claims.FirstOrDefault(claim => claim.Type == "name");
                         if (name != null)
                         {
-                            strusername = name.Value; //Authenticated and authorized account
-                            straccesstoken = result.AccessToken;
-                            // The refresh token slot is always null here; MSAL keeps refresh
-                            // tokens only inside its cache.
-                            return new (true, strusername, straccesstoken, strrefreshtoken); //return true for login success and the username
+                            strusername = result.Account.Username; //Authenticated and authorized account
+                            string[] names = name.Value.Split(' ', 2);
+                            return new (true, strusername, names[0], names.Length > 1 ? names[1] : ""); //return true for login success, the username and the names
                         }
                     }
                 }
