@@ -13,7 +13,8 @@ namespace BrinoRia;
 internal class MicrosoftOauthPOP3RelayClient
 {
     private const int DEFAULT_POP3_CONNECTION_TIMEOUT = 300000;
-    private const int DEFAULT_POP3_PORT = 995;
+    internal static int DEFAULT_POP3_PORT = 995;
+    internal static string POP3_HOST = "outlook.office365.com";
     private Logger logger = new Logger();
     private MailKit.Net.Pop3.Pop3Client _pop3Client;
     private string? _accessToken;
@@ -397,15 +398,15 @@ internal class MicrosoftOauthPOP3RelayClient
             return true;
         }
 
-        string? mailServer = "outlook.office365.com";
-        // The host is a fixed literal, so the else branch never runs as written; if it did, the
-        // method would still return true without a connection.
+        string? mailServer = POP3_HOST;
+        // With an empty host the else branch only logs, and the method still returns true without
+        // a connection.
         if (mailServer is not null && mailServer != "")
         {
             try
             {
-                // Port 995 is implicit TLS, which Auto selects for that port.
-                _pop3Client.Connect(mailServer, DEFAULT_POP3_PORT, SecureSocketOptions.Auto);
+                // Implicit TLS, as on port 995 (Auto would pick it only for port 995).
+                _pop3Client.Connect(mailServer, DEFAULT_POP3_PORT, SecureSocketOptions.SslOnConnect);
                 if (!_pop3Client.IsConnected)
                 {
                     logger.LogError($"Could not connect to {mailServer}. (user: {username})");

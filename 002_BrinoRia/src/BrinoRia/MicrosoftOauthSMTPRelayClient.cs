@@ -21,6 +21,9 @@ namespace BrinoRia
     class MicrosoftOauthSMTPRelayClient : IDisposable
     {
         public const int BufferSize = 16384; // 16 KiB
+        internal static int SmtpPort = 587;
+        internal static string PersonalAccountHost = "smtp-mail.outlook.com";
+        internal static string Office365Host = "smtp.office365.com";
         private TcpClient client;
         private NetworkStream networkStream;
         private SslStream sslStream;
@@ -70,7 +73,7 @@ namespace BrinoRia
         public bool Connect()
         {
             // Connect to SMTP server... 
-            int port = 587;
+            int port = SmtpPort;
             string domainToConnect = null;
             if (username == null || username == string.Empty)
             {
@@ -83,12 +86,12 @@ namespace BrinoRia
             if (username.Contains("live.com") || username.Contains("outlook.com") || username.Contains("hotmail.com"))
             {
                 logger.LogWarning("Using Personal Account. Connecting to smtp-mail.outlook.com", "Connect", 68);
-                domainToConnect = "smtp-mail.outlook.com";
+                domainToConnect = PersonalAccountHost;
             }
             else
             {
                 logger.LogWarning("Using 365 Account. Connecting to smtp.office365.outlook.com", "Connect", 74);
-                domainToConnect = "smtp.office365.com";
+                domainToConnect = Office365Host;
             }
             try
             {
