@@ -149,7 +149,7 @@ namespace BrinoRia
             {
                 // Fields are separated by \x01 and the string ends with two of them, then the
                 // whole is Base64-encoded.
-                string base64Credentials = Base64Encode($"user={username}\x01auth=Bearer {this.accessToken}\x01\x01");
+                string base64Credentials = Base64Encode($"user={username}\u0001auth=Bearer {this.accessToken}\u0001\u0001");
                 // Passing false keeps the token-bearing command out of the log.
                 string replyMessage = SendCommand("AUTH XOAUTH2 " + base64Credentials, false);
                 if (!replyMessage.StartsWith("235") && !replyMessage.StartsWith("334"))
