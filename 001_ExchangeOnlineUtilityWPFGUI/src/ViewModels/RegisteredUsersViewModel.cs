@@ -1,19 +1,16 @@
 using AutoMapper;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ExchangeOnlineUtilityWPFGUI.Contracts;
 using ExchangeOnlineUtilityWPFGUI.Resources;
 using BrinoRia;
-using BrinoRia.Extensions;
 using BrinoRia.Interfaces;
-using KDDAData.Entities.Models;
-using MahApps.Metro.Controls.Dialogs;
+using ALMERIXData.Entities.Models;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.Identity.Client;
-using KDDAData.Service;
+using ALMERIXData.Service;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -32,7 +29,7 @@ using System.Runtime.InteropServices;
 
 namespace ExchangeOnlineUtilityWPFGUI.ViewModels;
 
-public class RegisteredUsersViewModel : BaseViewModel
+public partial class RegisteredUsersViewModel : BaseViewModel
 {
     public RegisteredUsersViewModel()
     {
@@ -229,6 +226,9 @@ public class RegisteredUsersViewModel : BaseViewModel
                     {
                         userService?.Delete(u.Id);
                     });
+            // The deleted users' accounts leave the token cache too.
+            await userAuthenticator.DeleteUsers(confirmDeleteViewModel.UsersToDelete
+                .Where(u => u.IsSelected.Equals(true)).Select(u => u.EmailAddress).ToList());
 
             RefreshUsers();
         }

@@ -129,7 +129,7 @@ public partial class ServerDetailsViewModel : BaseViewModel
                 this.Server.POP_SSL_TLS, this.Server.SMTP_SSL_TLS,
                 this.Server.CertificatePath, EncodeDecodeHelper.DecodeString(this.Server.CertificatePassword));
             var result = mailServer.StartServer();
-            if (result == ServerResult.Ok)
+            if (result == ServerResult.Success)
                 this.ServerStatusString = Strings.ServerStatus_Running;
             else
             {
@@ -137,19 +137,19 @@ public partial class ServerDetailsViewModel : BaseViewModel
                 var message = string.Empty;
                 switch (result)
                 {
-                    case ServerResult.POP_Error_Port_In_Use:
+                    case ServerResult.POP3PortInUse:
                         message = Strings.ServerStatus_Error_Setting_POP3_Port_In_Use;
                         break;
-                    case ServerResult.SMTP_Error_Port_In_Use:
+                    case ServerResult.SMTPPortInUse:
                         message = Strings.ServerStatus_Error_Setting_SMTP_Port_In_Use;
                         break;
-                    case ServerResult.Error_Hostname_Address:
+                    case ServerResult.WrongAddress:
                         message = Strings.ServerStatus_Error_Setting_Hostname_Address;
                         break;
-                    case ServerResult.Error_Ports_Unconfigured:
+                    case ServerResult.NotConfigured:
                         message = Strings.ServerStatus_Error_Setting_Ports_Unconfigured;
                         break;
-                    case ServerResult.Error_TLS_Certificate:
+                    case ServerResult.TLSCertificate:
                         message = Strings.ServerStatus_Error_Setting_TLS_Certificate;
                         break;
                     default:
@@ -259,8 +259,8 @@ public partial class ServerDetailsViewModel : BaseViewModel
                 IPV4Address = hostAddress,
                 PopPortNumber = 995,
                 SmtpPortNumber = 587,
-                POP_SSL_TLS = MailServerSecurityMode.SSLTls,
-                SMTP_SSL_TLS = MailServerSecurityMode.SSLTls,
+                POP_SSL_TLS = MailServerSecurityMode.SSL,
+                SMTP_SSL_TLS = MailServerSecurityMode.SSL,
                 CertificatePath = null,
                 CertificatePassword = null
             });

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ExchangeOnlineUtilityWPFGUI.Views;
+
+public partial class PopupDialogView : UserControl
+{
+    public PopupDialogView()
+    {
+        InitializeComponent();
+    }
+}

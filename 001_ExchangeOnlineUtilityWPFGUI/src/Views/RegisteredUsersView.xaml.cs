@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ExchangeOnlineUtilityWPFGUI.Views;
+
+public partial class RegisteredUsersView : UserControl
+{
+    public RegisteredUsersView()
+    {
+        InitializeComponent();
+    }
+}
