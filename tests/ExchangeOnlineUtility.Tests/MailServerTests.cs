@@ -14,18 +14,9 @@ namespace ExchangeOnlineUtility.Tests;
 
 public class MailServerTests : IDisposable
 {
-    internal const string Email = "printer.user@contoso.test";
-    internal const string PIN = "ABCDEFGH12345678";
     private readonly MailServer server = new MailServer();
     private readonly int popPort = PrinterAgent.FreePort();
     private readonly int smtpPort = PrinterAgent.FreePort();
-
-    public MailServerTests()
-    {
-        // As the window does: the stored email and PIN hash.
-        string storedHash = PINHash.Hash(PIN);
-        MailServer.AuthenticateClientHandler = (username, password) => username == Email && PINHash.Hash(password) == storedHash;
-    }
 
     public void Dispose() => this.server.StopServer();
 
@@ -80,32 +71,6 @@ public class MailServerTests : IDisposable
         this.server.Configure("127.0.0.1", this.popPort, this.smtpPort, MailServerSecurityMode.SSL, MailServerSecurityMode.SSL, pfx, "right");
         Assert.Equal(ServerResult.Success, this.server.StartServer());
         File.Delete(pfx);
-    }
-
-    [Theory]
-    [InlineData(MailServerSecurityMode.None, "PLAIN")]
-    [InlineData(MailServerSecurityMode.SSL, "LOGIN")]
-    [InlineData(MailServerSecurityMode.STARTTLS, "PLAIN")]
-    public void PrinterSignsInWithItsPIN(MailServerSecurityMode mode, string mechanism)
-    {
-        using var printer = new PrinterAgent("MFG:Jalrovik;MDL:TASKalfa;");
-        this.server.Configure("127.0.0.1", this.popPort, this.smtpPort, mode, mode, null, null);
-        Assert.Equal(ServerResult.Success, this.server.StartServer());
-        var options = (SecureSocketOptions)(mode == MailServerSecurityMode.None ? SecureSocketOptions.None : mode == MailServerSecurityMode.SSL ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls);
-
-        using var smtp = Client(new SmtpClient());
-        smtp.Connect("127.0.0.1", this.smtpPort, options);
-        Assert.Contains(mechanism, smtp.AuthenticationMechanisms);
-        SaslMechanism wrong = mechanism == "PLAIN" ? new SaslMechanismPlain(Email, "WRONGPIN00000000") : new SaslMechanismLogin(Email, "WRONGPIN00000000");
-        Assert.Throws<AuthenticationException>(() => smtp.Authenticate(wrong));
-        smtp.Authenticate(mechanism == "PLAIN" ? new SaslMechanismPlain(Email, PIN) : new SaslMechanismLogin(Email, PIN));
-        Assert.True(smtp.IsAuthenticated);
-
-        using var pop = Client(new Pop3Client());
-        pop.Connect("127.0.0.1", this.popPort, options);
-        Assert.Throws<AuthenticationException>(() => pop.Authenticate(Email, "WRONGPIN00000000"));
-        pop.Authenticate(Email, PIN);
-        Assert.True(pop.IsAuthenticated);
     }
 
     [Fact]

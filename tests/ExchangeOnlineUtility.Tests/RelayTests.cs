@@ -69,8 +69,36 @@ public class RelayTests : IDisposable
     private static string Text(MimeMessage message)
     {
         using var stream = new MemoryStream();
-        message.WriteTo(FormatOptions.Default, stream);
+        var options = FormatOptions.Default.Clone();
+        options.NewLineFormat = NewLineFormat.Dos;
+        message.WriteTo(options, stream);
         return Encoding.ASCII.GetString(stream.ToArray());
+    }
+
+    [Theory]
+    [InlineData(MailServerSecurityMode.None, "PLAIN")]
+    [InlineData(MailServerSecurityMode.SSL, "LOGIN")]
+    [InlineData(MailServerSecurityMode.STARTTLS, "PLAIN")]
+    public void PrinterSignsInWithItsPIN(MailServerSecurityMode mode, string mechanism)
+    {
+        this.server.StopServer();
+        this.server.Configure("127.0.0.1", this.popPort, this.smtpPort, mode, mode, null, null);
+        Assert.Equal(ServerResult.Success, this.server.StartServer());
+        var options = (SecureSocketOptions)(mode == MailServerSecurityMode.None ? SecureSocketOptions.None : mode == MailServerSecurityMode.SSL ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls);
+
+        using var smtp = MailServerTests.Client(new SmtpClient());
+        smtp.Connect("127.0.0.1", this.smtpPort, options);
+        Assert.Contains(mechanism, smtp.AuthenticationMechanisms);
+        SaslMechanism wrong = mechanism == "PLAIN" ? new SaslMechanismPlain(this.user.email, "WRONGPIN00000000") : new SaslMechanismLogin(this.user.email, "WRONGPIN00000000");
+        Assert.Throws<AuthenticationException>(() => smtp.Authenticate(wrong));
+        smtp.Authenticate(mechanism == "PLAIN" ? new SaslMechanismPlain(this.user.email, this.user.PIN) : new SaslMechanismLogin(this.user.email, this.user.PIN));
+        Assert.True(smtp.IsAuthenticated);
+
+        using var pop = MailServerTests.Client(new Pop3Client());
+        pop.Connect("127.0.0.1", this.popPort, options);
+        Assert.Throws<AuthenticationException>(() => pop.Authenticate(this.user.email, "WRONGPIN00000000"));
+        pop.Authenticate(this.user.email, this.user.PIN);
+        Assert.True(pop.IsAuthenticated);
     }
 
     [Fact]
