@@ -9,15 +9,18 @@ using Xunit;
 
 namespace ExchangeOnlineUtility.Tests;
 
-public class DataLayerTests
+public class DataLayerTests : IDisposable
 {
-    private readonly string connectionString = "Filename=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+    private readonly string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+    private string connectionString => "Filename=" + this.file;
 
     private readonly IMapper mapper = new MapperConfiguration(cfg =>
     {
         cfg.AddProfile<UserProfile>();
         cfg.AddProfile<ServerProfile>();
     }).CreateMapper();
+
+    public void Dispose() => File.Delete(this.file);
 
     [Fact]
     public void UsersAndServersGoInComeBackChangeAndGo()
