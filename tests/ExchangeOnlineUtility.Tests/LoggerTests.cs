@@ -38,19 +38,22 @@ public class LoggerTests
     }
 
     [Fact]
-    public void LogPast20MBIsMovedToBackup()
+    public void LogPast20MBIsMovedToOneOfFiveBackups()
     {
         string name = Unique();
         var logger = new Logger(name);
         string live = logger.LogLocation;
-        using (var stream = File.Create(live))
-            stream.SetLength(20971521);
-        logger.LogInformation("fresh-entry");
         // The library joins the backup path with a backslash, also on Linux.
-        string backup = $"{Path.GetDirectoryName(live)}\\{name}_prev0.log";
-        Assert.Equal(20971521, new FileInfo(backup).Length);
-        Assert.Contains("fresh-entry", File.ReadAllText(live));
-        Assert.True(new FileInfo(live).Length < 1024);
-        File.Delete(backup);
+        string Backup(int n) => $"{Path.GetDirectoryName(live)}\\{name}_prev{n}.log";
+        for (int i = 0; i < 6; i++)
+        {
+            using (var stream = File.Create(live))
+                stream.SetLength(20971521 + i);
+            logger.LogInformation("fresh-entry");
+            Assert.Contains("fresh-entry", File.ReadAllText(live));
+        }
+        // The sixth rotation reuses the first backup's slot.
+        Assert.Equal(new long[] { 20971526, 20971522, 20971523, 20971524, 20971525 }, Enumerable.Range(0, 5).Select(n => new FileInfo(Backup(n)).Length));
+        Enumerable.Range(0, 5).ToList().ForEach(n => File.Delete(Backup(n)));
     }
 }

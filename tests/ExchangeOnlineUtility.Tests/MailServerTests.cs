@@ -30,7 +30,7 @@ public class MailServerTests : IDisposable
     [Fact]
     public void StartsStopsAndStartsAgain()
     {
-        this.server.Configure("127.0.0.1", this.popPort, this.smtpPort, MailServerSecurityMode.None, MailServerSecurityMode.STARTTLS, null, null);
+        this.server.Configure("localhost", this.popPort, this.smtpPort, MailServerSecurityMode.None, MailServerSecurityMode.STARTTLS, null, null);
         Assert.Equal(ServerResult.Success, this.server.StartServer());
         Assert.True(this.server.IsRunning());
         Assert.True(this.server.StopServer());
