@@ -15,10 +15,24 @@ namespace ExchangeOnlineUtility.Tests;
 public class MailServerTests : IDisposable
 {
     private readonly MailServer server = new MailServer();
-    private readonly int popPort = PrinterAgent.FreePort();
-    private readonly int smtpPort = PrinterAgent.FreePort();
+    private readonly (int popPort, int smtpPort) ports = FreeTcpPorts();
+    private int popPort => this.ports.popPort;
+    private int smtpPort => this.ports.smtpPort;
 
     public void Dispose() => this.server.StopServer();
+
+    /// <summary>Two TCP ports that are free, and not the same.</summary>
+    internal static (int, int) FreeTcpPorts()
+    {
+        var first = new TcpListener(IPAddress.Loopback, 0);
+        var second = new TcpListener(IPAddress.Loopback, 0);
+        first.Start();
+        second.Start();
+        var ports = (((IPEndPoint)first.LocalEndpoint).Port, ((IPEndPoint)second.LocalEndpoint).Port);
+        first.Stop();
+        second.Stop();
+        return ports;
+    }
 
     internal static T Client<T>(T client) where T : MailService
     {

@@ -20,8 +20,9 @@ public class RelayTests : IDisposable
     private readonly ExchangeOnlineServers exchange = new ExchangeOnlineServers();
     private readonly PrinterAgent printer = new PrinterAgent("MFG:Jalrovik;CMD:PCL;");
     private readonly MailServer server = new MailServer();
-    private readonly int popPort = PrinterAgent.FreePort();
-    private readonly int smtpPort = PrinterAgent.FreePort();
+    private readonly (int popPort, int smtpPort) ports = MailServerTests.FreeTcpPorts();
+    private int popPort => this.ports.popPort;
+    private int smtpPort => this.ports.smtpPort;
     private readonly RegisteredUser user;
 
     public RelayTests()
