@@ -1,5 +1,6 @@
 // Stand-in: the access tokens that the sign-in stand-in issues and the mail stand-ins check.
 // A token says which user it is for and until when; it is not signed.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -12,7 +13,7 @@ public static class AccessTokens
     public static string Issue(string user, DateTimeOffset expires)
     {
         string body = user + "\n" + expires.ToUnixTimeSeconds() + "\n" + Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
-        return Prefix + Convert.ToBase64String(Encoding.UTF8.GetBytes(body)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return Prefix + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(body));
     }
 
     /// <summary>True when the token is one of ours, for user, and not expired.</summary>
@@ -21,9 +22,7 @@ public static class AccessTokens
         if (token == null || !token.StartsWith(Prefix)) return false;
         try
         {
-            string b64 = token.Substring(Prefix.Length).Replace('-', '+').Replace('_', '/');
-            b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
-            string[] parts = Encoding.UTF8.GetString(Convert.FromBase64String(b64)).Split('\n');
+            string[] parts = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(token.AsSpan(Prefix.Length))).Split('\n');
             return parts.Length == 3 && string.Equals(parts[0], user, StringComparison.OrdinalIgnoreCase)
                 && DateTimeOffset.FromUnixTimeSeconds(long.Parse(parts[1])) > DateTimeOffset.UtcNow;
         }

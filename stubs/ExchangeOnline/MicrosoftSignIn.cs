@@ -1,4 +1,5 @@
 // Stand-in of Microsoft's sign-in service for MSAL: answers its token endpoint over an in-process HttpClient and plays the browser.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
@@ -64,7 +65,7 @@ public sealed class MicrosoftSignIn : HttpMessageHandler, IMsalHttpClientFactory
             ["tid"] = TenantId, ["oid"] = account.oid, ["preferred_username"] = email, ["ver"] = "2.0",
         };
         if (account.name != null) claims["name"] = account.name;
-        string idToken = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "none", typ = "JWT" })) + "." + Base64Url(JsonSerializer.SerializeToUtf8Bytes(claims)) + ".";
+        string idToken = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "none", typ = "JWT" })) + "." + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims)) + ".";
         return Json(System.Net.HttpStatusCode.OK, new
         {
             token_type = "Bearer",
@@ -74,7 +75,7 @@ public sealed class MicrosoftSignIn : HttpMessageHandler, IMsalHttpClientFactory
             access_token = AccessTokens.Issue(email, now.AddHours(1)),
             refresh_token = this.NewGrant(email),
             id_token = idToken,
-            client_info = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { uid = account.oid, utid = TenantId })),
+            client_info = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { uid = account.oid, utid = TenantId })),
         });
     }
 
@@ -89,6 +90,4 @@ public sealed class MicrosoftSignIn : HttpMessageHandler, IMsalHttpClientFactory
     {
         return new HttpResponseMessage(status) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
     }
-
-    private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
