@@ -500,7 +500,8 @@ namespace BrinoRia
                 rcptTos[rcptTo.Mailbox] = rcptTo;
             }
             relay.SetMicrosoftUsername(session.AuthenticatedUserIdentity?.Name);
-            if (session.AuthenticatedUserIdentity == null || !relay.SetAccessToken().GetAwaiter().GetResult() || !relay.Connect() || !relay.Authenticate() || !relay.BeginDataRelay(rcptTos))
+            // SetAccessToken refuses a session that has not signed in (no username).
+            if (!relay.SetAccessToken().GetAwaiter().GetResult() || !relay.Connect() || !relay.Authenticate() || !relay.BeginDataRelay(rcptTos))
             {
                 _logger.LogError("Could not start relaying the message to Microsoft 365.");
                 relay.Dispose();
