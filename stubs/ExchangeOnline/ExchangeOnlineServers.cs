@@ -12,7 +12,7 @@ public sealed record StoredMessage(string From, byte[] Data, string Uid);
 /// <summary>
 /// SMTP (STARTTLS, AUTH XOAUTH2) and POP3 (TLS from the first byte, AUTH XOAUTH2) over shared
 /// mailboxes, plus the plain HTTP CRL that their certificate points to. Every reply goes out in one
-/// write. Tokens are checked with AccessTokens.IsValidFor.
+/// write, unless SmtpRepliesLineByLine says otherwise. Tokens are checked with AccessTokens.IsValidFor.
 /// </summary>
 public sealed class ExchangeOnlineServers : IDisposable
 {
@@ -23,6 +23,9 @@ public sealed class ExchangeOnlineServers : IDisposable
 
     public int SmtpPort => ((IPEndPoint)this.smtpListener.LocalEndpoint).Port;
     public int Pop3Port => ((IPEndPoint)this.pop3Listener.LocalEndpoint).Port;
+
+    /// <summary>When true, SMTP sends each line of a multi-line reply in a write of its own, a moment apart.</summary>
+    public bool SmtpRepliesLineByLine { get; set; }
 
     public ExchangeOnlineServers()
     {
@@ -160,7 +163,7 @@ public sealed class ExchangeOnlineServers : IDisposable
 
     private void ServeSmtp(Stream stream)
     {
-        var io = new LineIO(stream);
+        var io = new LineIO(stream) { LineByLine = this.SmtpRepliesLineByLine };
         io.Write("220 localhost Exchange Online stand-in SMTP ready");
         bool tls = false;
         string user = null, from = null, line;
@@ -375,6 +378,8 @@ public sealed class ExchangeOnlineServers : IDisposable
         private int position, length;
         private Stream stream;
 
+        public bool LineByLine { get; init; }
+
         public LineIO(Stream stream)
         {
             this.stream = stream;
@@ -429,7 +434,14 @@ public sealed class ExchangeOnlineServers : IDisposable
 
         public void Write(string reply)
         {
-            this.Write(Encoding.ASCII.GetBytes(reply + "\r\n"));
+            foreach (string line in this.LineByLine ? reply.Split("\r\n") : [reply])
+            {
+                this.Write(Encoding.ASCII.GetBytes(line + "\r\n"));
+                if (this.LineByLine)
+                {
+                    Thread.Sleep(50);
+                }
+            }
         }
 
         public void Write(byte[] bytes)

@@ -28,6 +28,9 @@ public sealed class MicrosoftSignIn : HttpMessageHandler, IMsalHttpClientFactory
     /// <summary>When true the token endpoint refuses every grant (400 invalid_grant).</summary>
     public bool Refuse { get; set; }
 
+    /// <summary>How long the mail stand-ins take an access token it issues; MSAL is always told an hour.</summary>
+    public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
+
     /// <summary>Adds (or renames) an account; a null name leaves the name claim out of its id_token.</summary>
     public void AddAccount(string email, string name)
     {
@@ -72,7 +75,7 @@ public sealed class MicrosoftSignIn : HttpMessageHandler, IMsalHttpClientFactory
             scope = form["scope"],
             expires_in = 3600,
             ext_expires_in = 3600,
-            access_token = AccessTokens.Issue(email, now.AddHours(1)),
+            access_token = AccessTokens.Issue(email, now + this.AccessTokenLifetime),
             refresh_token = this.NewGrant(email),
             id_token = idToken,
             client_info = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { uid = account.oid, utid = TenantId })),

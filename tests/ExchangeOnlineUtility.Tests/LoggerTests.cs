@@ -24,6 +24,14 @@ public class LoggerTests
         Assert.Contains("error-entry", text);
     }
 
+    [Fact]
+    public void LogWithoutExceptionWritesTheFormattedMessage()
+    {
+        var logger = new Logger(Unique());
+        logger.Log(LogLevels.Information, "state-entry", null, (state, exception) => state);
+        Assert.Contains("state-entry", File.ReadAllText(logger.LogLocation));
+    }
+
     [Theory]
     [InlineData("sync.txt", "sync.log")]
     [InlineData("a.b.c", "a.log")]

@@ -10,7 +10,8 @@ namespace ExchangeOnlineUtility.Tests;
 /// <summary>
 /// The printer stand-in: Debian's snmpd on 127.0.0.1 (free UDP port), community "public", answering
 /// the device-ID OID with <c>deviceId</c> (no double quotes in it). The constructor returns once the
-/// agent answers and points <c>SnmpClient</c> at it (v2c, "public", Port, 300 ms). Usage:
+/// agent answers and points <c>SnmpClient</c> at it (v2c, "public", Port, 300 ms); with
+/// <c>v1Only</c> it answers SNMP v1 alone and SnmpClient is pointed at it with version 1. Usage:
 /// <c>using var printer = new PrinterAgent("MFG:Jalrovik;MDL:X1;");</c>. Dispose kills it.
 /// </summary>
 public sealed class PrinterAgent : IDisposable
@@ -19,11 +20,12 @@ public sealed class PrinterAgent : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("snmpd-").FullName;
     private readonly Process _process;
 
-    public PrinterAgent(string deviceId)
+    public PrinterAgent(string deviceId, bool v1Only = false)
     {
         Port = FreePort();
         string config = Path.Combine(_dir, "snmpd.conf");
-        File.WriteAllText(config, $"rocommunity public 127.0.0.1\noverride {DeviceIdOid} octet_str \"{deviceId}\"\n");
+        string access = v1Only ? "com2sec printer 127.0.0.1 public\ngroup printers v1 printer\nview all included .1\naccess printers \"\" any noauth exact all none none\n" : "rocommunity public 127.0.0.1\n";
+        File.WriteAllText(config, $"{access}override {DeviceIdOid} octet_str \"{deviceId}\"\n");
         var start = new ProcessStartInfo("/usr/sbin/snmpd", ["-f", "-Lo", "-C", "-c", config, "-p", Path.Combine(_dir, "pid"), "-M", "/dev/null", "-m", "", $"udp:127.0.0.1:{Port}"])
         {
             RedirectStandardOutput = true,
@@ -40,7 +42,7 @@ public sealed class PrinterAgent : IDisposable
         {
             try
             {
-                Messenger.Get(VersionCode.V2, new IPEndPoint(IPAddress.Loopback, Port), new OctetString("public"), [new Variable(new ObjectIdentifier(DeviceIdOid))], 200);
+                Messenger.Get(v1Only ? VersionCode.V1 : VersionCode.V2, new IPEndPoint(IPAddress.Loopback, Port), new OctetString("public"), [new Variable(new ObjectIdentifier(DeviceIdOid))], 200);
                 break;
             }
             catch (TimeoutException) when (watch.Elapsed < TimeSpan.FromSeconds(10) && !_process.HasExited) { }
@@ -50,7 +52,7 @@ public sealed class PrinterAgent : IDisposable
                 lock (output) throw new InvalidOperationException("snmpd did not answer: " + output, e);
             }
         }
-        BrinoRia.SnmpClient.Configure(2, "public", Port, 300);
+        BrinoRia.SnmpClient.Configure(v1Only ? 1 : 2, "public", Port, 300);
     }
 
     public int Port { get; }

@@ -105,6 +105,8 @@ public class RelayTests : IDisposable
     [Fact]
     public void PrinterMailReachesEveryRecipientUnchanged()
     {
+        // Exchange's multi-line EHLO replies may arrive in several reads.
+        this.exchange.SmtpRepliesLineByLine = true;
         MimeMessage sent = Message(this.user.email, "bob@contoso.test", "carol@contoso.test");
         using (var smtp = this.SignedInSmtp(this.user.email, this.user.PIN))
         {
@@ -136,6 +138,27 @@ public class RelayTests : IDisposable
     }
 
     [Fact]
+    public void MailboxSignInRenewsATokenThatExchangeRejects()
+    {
+        MicrosoftAccounts.SignIn.AccessTokenLifetime = TimeSpan.Zero;
+        try
+        {
+            // Signing in again caches a token that MSAL takes as valid for an hour and Exchange refuses.
+            MicrosoftAccounts.Register(this.user.email, "Alice Smith").GetAwaiter().GetResult();
+        }
+        finally
+        {
+            MicrosoftAccounts.SignIn.AccessTokenLifetime = TimeSpan.FromHours(1);
+        }
+        this.exchange.Deliver(this.user.email, Encoding.ASCII.GetBytes("Subject: Renewed\r\n\r\nHello\r\n"));
+
+        using var pop = MailServerTests.Client(new Pop3Client());
+        pop.Connect("127.0.0.1", this.popPort, SecureSocketOptions.None);
+        pop.Authenticate(this.user.email, this.user.PIN);
+        Assert.Equal(1, pop.GetMessageCount());
+    }
+
+    [Fact]
     public void PrinterReadsAndDeletesTheUsersMailbox()
     {
         byte[] first = Encoding.ASCII.GetBytes(Text(Message("bob@contoso.test", this.user.email)));
@@ -153,6 +176,9 @@ public class RelayTests : IDisposable
             Assert.Equal(uids, pop.GetMessageUids());
             Assert.Equal(Text(MimeMessage.Load(new MemoryStream(first))), Text(pop.GetMessage(0)));
             Assert.Equal("Second", pop.GetMessageHeaders(1)[HeaderId.Subject]);
+            var top = new MemoryStream();
+            pop.GetStream(1, headersOnly: true).CopyTo(top);
+            Assert.StartsWith("Subject: Second\r\n", Encoding.Latin1.GetString(top.ToArray()));
             pop.DeleteMessage(0);
             pop.Disconnect(false);
         }

@@ -19,6 +19,13 @@ public class SnmpClientTests
     }
 
     [Fact]
+    public void ConfiguredVersion1ReachesAV1OnlyPrinter()
+    {
+        using var printer = new PrinterAgent("MFG:Jalrovik;MDL:V1;", v1Only: true);
+        Assert.Equal("Jalrovik", SnmpClient.GetEntMfg(IPAddress.Loopback));
+    }
+
+    [Fact]
     public void GetEntMfgIsEmptyWithoutAgent()
     {
         SnmpClient.Configure(2, "public", PrinterAgent.FreePort(), 300);

@@ -395,17 +395,15 @@ namespace BrinoRia
         }
 
         /// <summary>
-        /// Produces "[TAG] time member:line message", e.g. "[WARNING] Mar 5 02:07:09 Sync:88 text".
+        /// Produces "[TAG] time member:line message", e.g. "[WARNING] 2025 Mar 5 14:07:09 Sync:88 text".
         /// The file path is accepted but is not written.
         /// </summary>
         private string FormatLogEntry(string message, string memberName = "", int lineNumber = 0, string filePath = "", LogLevels level = LogLevels.Debug)
         {
             // Construct the log entry
             string logEntry = LogEntryTag(level) + " "; // Include the log level tag
-            // This uses local time on a 12-hour clock with no AM/PM marker and no year, so entries
-            // from morning and evening, or from different years, cannot be told apart by timestamp
-            // alone.
-            logEntry += DateTime.Now.ToString("MMM d hh:mm:ss"); // Timestamps
+            // Local time with the year and a 24-hour clock.
+            logEntry += DateTime.Now.ToString("yyyy MMM d HH:mm:ss"); // Timestamps
 
 
             if (!string.IsNullOrEmpty(memberName))
@@ -501,40 +499,41 @@ namespace BrinoRia
                         }
 
                         i++;
-                    } while (i++ < 5);
+                    } while (i < 5);
                 }
             }
         }
         #endregion
 
         /// <summary>
-        /// Each call is routed to the matching level method using only exception.Message. state and
-        /// formatter are not used, and the entry records this method as the caller.
+        /// Each call is routed to the matching level method with exception.Message, or, without an
+        /// exception, the formatter's text for state; the entry records this method as the caller.
         /// </summary>
         public void Log<TState>(LogLevels logLevel, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
+            string message = exception != null ? exception.Message : formatter(state, exception);
             switch (logLevel)
             {
                 case LogLevels.Fatal:
-                    LogFatal(exception.Message);
+                    LogFatal(message);
                     break;
                 case LogLevels.Error:
-                    LogError(exception.Message);
+                    LogError(message);
                     break;
                 case LogLevels.Exceptions:
-                    LogException(exception.Message);
+                    LogException(message);
                     break;
                 case LogLevels.Warning:
-                    LogWarning(exception.Message);
+                    LogWarning(message);
                     break;
                 case LogLevels.Information:
-                    LogInformation(exception.Message);
+                    LogInformation(message);
                     break;
                 case LogLevels.Debug:
-                    LogDebug(exception.Message);
+                    LogDebug(message);
                     break;
                 default:
-                    LogDebug(exception.Message);
+                    LogDebug(message);
                     break;
             }
         }

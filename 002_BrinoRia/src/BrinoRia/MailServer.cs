@@ -281,6 +281,7 @@ namespace BrinoRia
                 {
                     _logger.LogError("Could not start SMTP server! TLS certificate error occurred");
                     _logger.LogException(cryptoEx);
+                    StopPOP3Server();
                     return ServerResult.TLSCertificate;
                 }
                 catch(Exception ex)
@@ -389,7 +390,7 @@ namespace BrinoRia
                 case "UIDL":
                     if (index < 0)
                     {
-                        (bool uidlOk, int uidlCount, int uidlSize, Dictionary<int, string> uids) = relay.UIDL(user).GetAwaiter().GetResult();
+                        (bool uidlOk, int uidlCount, long uidlSize, Dictionary<int, string> uids) = relay.UIDL(user).GetAwaiter().GetResult();
                         e.Response = uidlOk ? "+OK" : "-ERR Mailbox not available";
                         e.Lines = uids.Select(m => $"{m.Key + 1} {m.Value}").ToList();
                     }

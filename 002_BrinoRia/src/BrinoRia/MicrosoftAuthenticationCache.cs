@@ -50,19 +50,20 @@ namespace BrinoRia
 
         public static async Task<bool> InitializeCache()
         {
-            // Only the first call builds the client and registers the cache; later calls return
-            // true without doing anything.
+            // Only the first call that registers the cache keeps the client; later calls return
+            // true without doing anything. If the cache helper throws, _app stays null.
             if (_app == null)
             {
                 PublicClientApplicationBuilder appBuilder = PublicClientApplicationBuilder.Create(APP_CLIENT_ID)
                     .WithAuthority(AzureCloudInstance.AzurePublic, "common")
                     .WithRedirectUri("http://localhost");
                 if (HttpClientFactory != null) appBuilder = appBuilder.WithHttpClientFactory(HttpClientFactory);
-                _app = appBuilder.Build();
+                IPublicClientApplication app = appBuilder.Build();
                 _cacheHelper = await CreateCacheHelperAsync().ConfigureAwait(false);
                 // Binds the file cache to the user token cache, so accounts and tokens persist
                 // across restarts.
-                _cacheHelper.RegisterCache(_app.UserTokenCache);
+                _cacheHelper.RegisterCache(app.UserTokenCache);
+                _app = app;
             }
             return true;
         }
@@ -123,8 +124,9 @@ namespace BrinoRia
 
             cancellationtoken = new CancellationTokenSource();
 
-            // The handler is added on every login, so after n logins an elapse runs it n times.
-            // Cancel is guarded, so repeats do no harm.
+            // The handler is removed before it is added, so the timer holds it once however many
+            // logins there are.
+            cancellationtimer.Elapsed -= new ElapsedEventHandler(CancellationTimerElapsed);
             cancellationtimer.Elapsed += new ElapsedEventHandler(CancellationTimerElapsed);
             // 15 * 60 * 1000 = 900000 ms. AutoReset is false, so the timer fires at most once per
             // login.

@@ -161,11 +161,11 @@ namespace BrinoRia
         /// Parse for a "UIDL" command and send to Microsoft's POP3 server
         /// </summary>
         /// <returns>A Tuple containing a Dictionary containing each message, where the key is the message number and value is unique identifer</returns>
-        public async Task<(bool, int, int, Dictionary<int, string>)> UIDL(string username)
+        public async Task<(bool, int, long, Dictionary<int, string>)> UIDL(string username)
         {
             bool status = false;
             int count = 0;
-            int size = 0;
+            long size = 0;
             Dictionary<int, string> uids = new Dictionary<int, string>();     // <message-number, uid>
 
             status = await ConnectExchange(username);
@@ -177,7 +177,7 @@ namespace BrinoRia
                     // used by the other commands.
                     var messageUids = _pop3Client.GetMessageUids();
                     count = _pop3Client.GetMessageCount();
-                    size = _pop3Client.GetMessageSizes().Sum();
+                    size = _pop3Client.GetMessageSizes().Sum(s => (long)s);
                     for (int i = 0; i < messageUids.Count; i++)
                     {
                         string uid = messageUids[i];
@@ -313,8 +313,8 @@ namespace BrinoRia
             string headerContents = "";
             MemoryStream stream = new MemoryStream();
             // The writer is never disposed, because disposing it would close the MemoryStream
-            // handed back to the caller.
-            StreamWriter writer = new StreamWriter(stream, Encoding.UTF8);
+            // handed back to the caller. It writes UTF-8 without a byte order mark.
+            StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false));
 
             status = await ConnectExchange(userName);
             if (status)
@@ -488,7 +488,7 @@ namespace BrinoRia
                     return false;
                 }
             }
-            catch (ServiceNotAuthenticatedException e)
+            catch (AuthenticationException e)
             {
                 logger.LogError($"Failed to authenticate with POP3 server. (user: {username})");
                 logger.LogException(e);

@@ -145,11 +145,11 @@ internal class MicrosoftOauthPOP3RelayClient
     /// Send the UIDL command to Microsoft's mail server
     /// </summary>
     /// <returns>tuple containing the success flag, the number of messages, the total size and a dictionary containing the message indexes and their unique IDs</returns>
-    public async Task<(bool success, int count, int size, Dictionary<int, string> uids)> UIDL(string username)
+    public async Task<(bool success, int count, long size, Dictionary<int, string> uids)> UIDL(string username)
     {
         bool success = false;
         int count = 0;
-        int size = 0;
+        long size = 0;
         Dictionary<int, string> uids = new Dictionary<int, string>();
 
         success = await ConnectExchange(username);
@@ -161,9 +161,8 @@ internal class MicrosoftOauthPOP3RelayClient
                 // one-based message numbers.
                 IList<string> list = _pop3Client.GetMessageUids();
                 count = _pop3Client.GetMessageCount();
-                // The sizes are summed as int, so a mailbox above int.MaxValue bytes (about 2 GB)
-                // overflows here; STAT sums into a long instead.
-                size = _pop3Client.GetMessageSizes().Sum();
+                // Summed as long, as in STAT, so a mailbox above int.MaxValue bytes does not overflow.
+                size = _pop3Client.GetMessageSizes().Sum(s => (long)s);
                 for (int index = 0; index < list.Count; index ++)
                 {
                     string uid = list[index];
@@ -306,8 +305,8 @@ internal class MicrosoftOauthPOP3RelayClient
         string headerContents = "";
         MemoryStream stream = new MemoryStream();
         // The writer is neither disposed nor closed, because disposing it would also close the
-        // stream handed back to the caller.
-        StreamWriter writer = new StreamWriter(stream, Encoding.UTF8);
+        // stream handed back to the caller. It writes UTF-8 without a byte order mark.
+        StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false));
         success = await ConnectExchange(userName);
         if (success)
         {
@@ -466,7 +465,7 @@ internal class MicrosoftOauthPOP3RelayClient
                 return false;
             }
         }
-        catch(ServiceNotAuthenticatedException e)
+        catch(AuthenticationException e)
         {
             logger.LogError("Failed to authenticate with POP3 server. (user: " + username + ")");
             logger.LogException(e);

@@ -115,9 +115,8 @@ namespace BrinoRia
                 return false;
             }
 
-            // Only the first line of the EHLO reply is checked. Any part of a multi-line reply
-            // already in the reader's buffer is dropped by FlushReceiverBuffer before the next
-            // command.
+            // Only the first line of the EHLO reply is checked; SendHELOCommand reads the rest of a
+            // multi-line reply.
             string replyMessage = SendHELOCommand("EHLO localhost");
             if (!replyMessage.StartsWith("250"))
             {
@@ -152,7 +151,10 @@ namespace BrinoRia
                 string base64Credentials = Base64Encode($"user={username}\u0001auth=Bearer {this.accessToken}\u0001\u0001");
                 // Passing false keeps the token-bearing command out of the log.
                 string replyMessage = SendCommand("AUTH XOAUTH2 " + base64Credentials, false);
-                if (!replyMessage.StartsWith("235") && !replyMessage.StartsWith("334"))
+                // A refused token gets a 334 error challenge; an empty answer brings the final reply.
+                if (replyMessage.StartsWith("334"))
+                    replyMessage = SendCommand("", true);
+                if (!replyMessage.StartsWith("235"))
                 {
                     logger.LogError("Did not receive OK AUTH response", "Authenticate", 146);
                     logger.LogError("S: [" + replyMessage + "]", "Authenticate", 147);
@@ -326,6 +328,10 @@ namespace BrinoRia
                 writer.WriteLine(command);
                 logger.LogWarning("Sent command to SMTP server.", "SendHELOCommand", 294);
                 replyMessage = reader.ReadLine();
+                // Reads the continuation lines ("250-") through the last one ("250 "), however
+                // many reads they arrive in.
+                for (string line = replyMessage; line != null && line.Length > 3 && line[3] == '-'; )
+                    line = reader.ReadLine();
                 logger.LogWarning("MS S: " + replyMessage, "SendHELOCommand", 297);
             }
             catch (Exception e)

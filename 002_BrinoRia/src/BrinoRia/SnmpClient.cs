@@ -47,8 +47,8 @@ namespace BrinoRia
 		/// <param name="to">SNMP timeout. Leave null to use default (in milliseconds)</param>
         public static void Configure(int? vrs, string cmty, int? prt, int? to)
         {
-            // vrs is not read; the version is always set to V2.
-            Ver = VersionCode.V2;
+            // 1 selects v1; 2, null or any other value selects the default, v2c.
+            Ver = vrs == 1 ? VersionCode.V1 : VersionCode.V2;
             // A null argument restores the default rather than keeping the current value.
             if (cmty != null)
             {
