@@ -301,8 +301,9 @@ public partial class RegisteredUsersViewModel : BaseViewModel
                 }
 
                 // The user is stored before the add dialog opens, so the record exists whatever
-                // that dialog returns.
+                // that dialog returns, and Users is reloaded so that a concurrent run sees it.
                 userService?.Insert(mapper.Map<User>(newUser));
+                RefreshUsers();
 
                 addUserViewModel.SetModelInstance(newUser);
                 await DialogHost.Show(addUserViewModel, UserDialogIdentifier);

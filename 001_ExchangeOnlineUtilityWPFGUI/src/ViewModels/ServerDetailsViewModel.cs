@@ -101,9 +101,9 @@ public partial class ServerDetailsViewModel : BaseViewModel
         var server = this.Server ?? new ServerModel();
         var toSave = mapper.Map<Server>(server);
 
-        // With no loaded settings, a new record is inserted and tied to this machine's host name.
+        // A record not yet stored (Id 0) is inserted and tied to this machine's host name.
         // Otherwise the existing record is updated.
-        if (this.Server == null) // No server exists yet
+        if (toSave.Id == 0) // No server exists yet
         {
             toSave.HostName = Dns.GetHostName(); // Configure server to this machine only
             serverService?.Insert(toSave);
@@ -207,10 +207,10 @@ public partial class ServerDetailsViewModel : BaseViewModel
         this.ServerDetailView_Buttons_Settings_Content = Strings.ServerDetailView_Buttons_Settings_Content;
         this.ServerDetailView_Buttons_Start_Content = Strings.ServerDetailView_Buttons_Start_Content;
         this.ServerDetailView_Buttons_Stop_Content = Strings.ServerDetailView_Buttons_Stop_Content;
-        this.ServerStatusString = this.mailServer == null ? string.Empty : this.ServerStatusString;
         // GetService and the "as" casts give null when a service is not registered, and later
         // calls test for that.
         this.mailServer = App.Current.ServiceProvider?.GetService(typeof(IMailServer)) as IMailServer;
+        this.ServerStatusString = this.mailServer == null ? string.Empty : this.ServerStatusString;
         this.serverService = App.Current.ServiceProvider?.GetService(typeof(IEntityService<Server>)) as IEntityService<Server>;
         this.mapper = App.Current.ServiceProvider?.GetService(typeof(IMapper)) as IMapper;
         var snmpOptions = (App.Current.ServiceProvider?.GetService(typeof(IOptions<SnmpSettings>)) as IOptions<SnmpSettings>).Value;
@@ -249,7 +249,7 @@ public partial class ServerDetailsViewModel : BaseViewModel
         try
         {
             // This picks the IPv4 address with the largest Address value. With no IPv4 address,
-            // ToString on null throws and the catch below runs.
+            // ToString on null throws and the catch below reports it.
             var hostAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList?.Where(i => i.AddressFamily == AddressFamily.InterNetwork).OrderByDescending(x => x.Address).FirstOrDefault(i => i.AddressFamily == AddressFamily.InterNetwork).ToString();
             // An empty address also takes the catch path.
             if (string.IsNullOrEmpty(hostAddress)) throw new ArgumentNullException();
@@ -265,10 +265,12 @@ public partial class ServerDetailsViewModel : BaseViewModel
                 CertificatePassword = null
             });
         }
-        catch
+        catch (Exception e)
         {
-            // Generative mocks for testing purposes
-            DataMocker.InsertMocks(typeof(Server));
+            // Nothing is stored: the status shows the error, RefreshServer logs it, and Server
+            // stays null until the settings dialog saves one.
+            this.ServerStatusString = e.Message;
+            throw;
         }
     }
 
