@@ -77,7 +77,7 @@ namespace BrinoRia
             string domainToConnect = null;
             if (username == null || username == string.Empty)
             {
-                logger.LogError("Username has not been set. Do not connect to Microsoft SMTP Server.", "Connect", 61);
+                logger.LogError("Username has not been set. Do not connect to Microsoft SMTP Server.");
                 return false;
             }
 
@@ -85,12 +85,12 @@ namespace BrinoRia
             // goes to the personal-account host.
             if (username.Contains("live.com") || username.Contains("outlook.com") || username.Contains("hotmail.com"))
             {
-                logger.LogWarning("Using Personal Account. Connecting to smtp-mail.outlook.com", "Connect", 68);
+                logger.LogWarning("Using Personal Account. Connecting to smtp-mail.outlook.com");
                 domainToConnect = PersonalAccountHost;
             }
             else
             {
-                logger.LogWarning("Using 365 Account. Connecting to smtp.office365.outlook.com", "Connect", 74);
+                logger.LogWarning("Using 365 Account. Connecting to smtp.office365.outlook.com");
                 domainToConnect = Office365Host;
             }
             try
@@ -104,14 +104,14 @@ namespace BrinoRia
                 writer = new System.IO.StreamWriter(networkStream, Encoding.ASCII) { AutoFlush = true };
                 if (!WaitForConnectionResponse())
                 {
-                    logger.LogWarning("Failed to connect to Microsoft SMTP server " + domainToConnect + ".", "Connect", 93);
+                    logger.LogWarning("Failed to connect to Microsoft SMTP server " + domainToConnect + ".");
                     return false;
                 }
             }
             catch (Exception e)
             {
-                logger.LogError("Exception occurred. Failed to connect to Microsoft SMTP server " + domainToConnect, "Connect", 99);
-                logger.LogException(e, "Connect", 100);
+                logger.LogError("Exception occurred. Failed to connect to Microsoft SMTP server " + domainToConnect);
+                logger.LogException(e);
                 return false;
             }
 
@@ -120,8 +120,8 @@ namespace BrinoRia
             string replyMessage = SendHELOCommand("EHLO localhost");
             if (!replyMessage.StartsWith("250"))
             {
-                logger.LogError("Did not receive OK EHLO response", "Connect", 108);
-                logger.LogError("S: [" + replyMessage + "]", "Connect", 109);
+                logger.LogError("Did not receive OK EHLO response");
+                logger.LogError("S: [" + replyMessage + "]");
                 return false;
             }
 
@@ -129,14 +129,14 @@ namespace BrinoRia
             // TLS stream.
             if (!StartTls(domainToConnect))
             {
-                logger.LogError("Failed to start TLS connection with Microsoft SMTP server", "Connect", 118);
+                logger.LogError("Failed to start TLS connection with Microsoft SMTP server");
                 return false;
             }
             replyMessage = SendHELOCommand("EHLO localhost");
             if (!replyMessage.StartsWith("250"))
             {
-                logger.LogError("Did not receive OK EHLO (TLS) response", "Connect", 126);
-                logger.LogError("S: [" + replyMessage + "]", "Connect", 127);
+                logger.LogError("Did not receive OK EHLO (TLS) response");
+                logger.LogError("S: [" + replyMessage + "]");
                 return false;
             }
             return true;
@@ -156,15 +156,15 @@ namespace BrinoRia
                     replyMessage = SendCommand("", true);
                 if (!replyMessage.StartsWith("235"))
                 {
-                    logger.LogError("Did not receive OK AUTH response", "Authenticate", 146);
-                    logger.LogError("S: [" + replyMessage + "]", "Authenticate", 147);
+                    logger.LogError("Did not receive OK AUTH response");
+                    logger.LogError("S: [" + replyMessage + "]");
                     return false;
                 }
 
             }
             else
             {
-                logger.LogError("user \"" + username + "\"'s access token is null!", "Authenticate", 153);
+                logger.LogError("user \"" + username + "\"'s access token is null!");
                 return false;
             }
             return true;
@@ -178,15 +178,15 @@ namespace BrinoRia
         {
             if (destinationRcptTos.Count == 0)
             {
-                logger.LogError("Error. No RcpTo addresses specified", "BeginDataRelay", 165);
+                logger.LogError("Error. No RcpTo addresses specified");
                 return false;
             }
 
             string replyMessage = SendCommand("MAIL FROM:<" + this.username + ">", true);
             if (!replyMessage.StartsWith("250"))
             {
-                logger.LogError("Did not receive OK MAIL FROM response", "BeginDataRelay", 172);
-                logger.LogError("S: [" + replyMessage + "]", "BeginDataRelay", 173);
+                logger.LogError("Did not receive OK MAIL FROM response");
+                logger.LogError("S: [" + replyMessage + "]");
                 return false;
             }
 
@@ -197,8 +197,8 @@ namespace BrinoRia
                 replyMessage = SendCommand("RCPT TO:<" + email + ">", true);
                 if (!replyMessage.StartsWith("250") && !replyMessage.StartsWith("251"))
                 {
-                    logger.LogError("Did not receive OK RCPT TO response", "BeginDataRelay", 183);
-                    logger.LogError("S: [" + replyMessage + "]", "BeginDataRelay", 184);
+                    logger.LogError("Did not receive OK RCPT TO response");
+                    logger.LogError("S: [" + replyMessage + "]");
                     return false;
                 }
             }
@@ -208,8 +208,8 @@ namespace BrinoRia
             replyMessage = SendCommand("DATA", true);
             if (!replyMessage.StartsWith("354") && !replyMessage.StartsWith("250"))
             {
-                logger.LogError("Did not receive OK DATA response", "BeginDataRelay", 192);
-                logger.LogError("S: [" + replyMessage + "]", "BeginDataRelay", 193);
+                logger.LogError("Did not receive OK DATA response");
+                logger.LogError("S: [" + replyMessage + "]");
                 return false;
             }
 
@@ -224,8 +224,8 @@ namespace BrinoRia
             string replyMessage = SendCommand("QUIT", true);
             if (!replyMessage.StartsWith("221"))
             {
-                logger.LogError("Did not receive OK QUIT response", "CloseConnection", 205);
-                logger.LogError("S: [" + replyMessage + "]", "CloseConnection", 206);
+                logger.LogError("Did not receive OK QUIT response");
+                logger.LogError("S: [" + replyMessage + "]");
                 return false;
             }
 
@@ -246,18 +246,18 @@ namespace BrinoRia
             try
             {
                 responseMessage = reader.ReadLine();
-                logger.LogWarning("S: " + responseMessage, "WaitForConnectionResponse", 222);
+                logger.LogWarning("S: " + responseMessage);
             }
             catch (Exception e)
             {
-                logger.LogError("Error occurred during reading of server connection response.", "WaitForConnectionResponse", 227);
-                logger.LogException(e, "WaitForConnectionResponse", 228);
+                logger.LogError("Error occurred during reading of server connection response.");
+                logger.LogException(e);
                 return false;
             }
 
             if (responseMessage == null)
             {
-                logger.LogError("Received no response from Microsoft SMTP server.", "WaitForConnectionResponse", 234);
+                logger.LogError("Received no response from Microsoft SMTP server.");
                 return false;
             }
 
@@ -267,8 +267,8 @@ namespace BrinoRia
                 !responseMessage.StartsWith("251") &&
                 !responseMessage.StartsWith("354"))
             {
-                logger.LogError("Did not receive OK SMTP code upon connection", "WaitForConnectionResponse", 242);
-                logger.LogError("S: [" + responseMessage + "]","WaitForConnectionResponse", 243);
+                logger.LogError("Did not receive OK SMTP code upon connection");
+                logger.LogError("S: [" + responseMessage + "]");
                 return false;
             }
 
@@ -290,24 +290,24 @@ namespace BrinoRia
 
                 if (logClientCommand)
                 {
-                    logger.LogWarning("C: " + command, "SendCommand", 262);
+                    logger.LogWarning("C: " + command);
                 }
 
                 writer.WriteLine(command);
 
                 replyMessage = reader.ReadLine();
-                logger.LogWarning("MS S: " + replyMessage, "SendCommand", 266);
+                logger.LogWarning("MS S: " + replyMessage);
             }
             catch (Exception e)
             {
-                logger.LogError("Error occurred when reading response of sent command.", "SendCommand", 271);
-                logger.LogException(e, "SendCommand", 272);
+                logger.LogError("Error occurred when reading response of sent command.");
+                logger.LogException(e);
                 return string.Empty;
             }
 
             if (replyMessage == null)
             {
-                logger.LogWarning("Microsoft SMTP server returned empty response for command [$" + command + "]", "SendCommand", 278);
+                logger.LogWarning("Microsoft SMTP server returned empty response for command [$" + command + "]");
                 replyMessage = string.Empty;
             }
 
@@ -324,26 +324,26 @@ namespace BrinoRia
             {
                 FlushReceiverBuffer();
 
-                logger.LogWarning("C: " + command, "SendHELOCommand", 292);
+                logger.LogWarning("C: " + command);
                 writer.WriteLine(command);
-                logger.LogWarning("Sent command to SMTP server.", "SendHELOCommand", 294);
+                logger.LogWarning("Sent command to SMTP server.");
                 replyMessage = reader.ReadLine();
                 // Reads the continuation lines ("250-") through the last one ("250 "), however
                 // many reads they arrive in.
                 for (string line = replyMessage; line != null && line.Length > 3 && line[3] == '-'; )
                     line = reader.ReadLine();
-                logger.LogWarning("MS S: " + replyMessage, "SendHELOCommand", 297);
+                logger.LogWarning("MS S: " + replyMessage);
             }
             catch (Exception e)
             {
-                logger.LogError("Error occurred when reading response of sent command.", "SendHELOCommand", 302);
-                logger.LogException(e, "SendHELOCommand", 303);
+                logger.LogError("Error occurred when reading response of sent command.");
+                logger.LogException(e);
                 return string.Empty;
             }
 
             if (replyMessage == null)
             {
-                logger.LogWarning("Microsoft SMTP server returned empty response for command [$" + command + "]", "SendHELOCommand", 309);
+                logger.LogWarning("Microsoft SMTP server returned empty response for command [$" + command + "]");
                 replyMessage = string.Empty;
             }
 
@@ -354,8 +354,8 @@ namespace BrinoRia
             string replyMessage = SendCommand("STARTTLS", true);
             if (!replyMessage.StartsWith("220"))
             {
-                logger.LogError("Did not receive OK STARTTLS response", "StartTls", 321);
-                logger.LogError("S: [" + replyMessage + "]", "StartTls", 322);
+                logger.LogError("Did not receive OK STARTTLS response");
+                logger.LogError("S: [" + replyMessage + "]");
                 return false;
             }
 
@@ -373,8 +373,8 @@ namespace BrinoRia
             }
             catch (Exception e)
             {
-                logger.LogError("Error occurred with creating TLS session after STARTTLS.", "StartTls", 336);
-                logger.LogException(e, "StartTls", 337);
+                logger.LogError("Error occurred with creating TLS session after STARTTLS.");
+                logger.LogException(e);
                 return false;
             }
 
@@ -415,7 +415,7 @@ namespace BrinoRia
                 }
                 catch (Exception e)
                 {
-                    logger.LogError("Error occured during mail data buffering!","SendBufferedData", 372);
+                    logger.LogError("Error occured during mail data buffering!");
                     dataRelayError = true;
                     dataRelayException = e;
                 }
@@ -448,21 +448,21 @@ namespace BrinoRia
                 replyMessage = reader.ReadLine();
                 if (!replyMessage.StartsWith("250") && !replyMessage.StartsWith("354"))
                 {
-                    logger.LogError("Did not receive OK DATA (end) response", "CloseData", 400);
-                    logger.LogError("S: [" + replyMessage + "]", "CloseData", 401);
+                    logger.LogError("Did not receive OK DATA (end) response");
+                    logger.LogError("S: [" + replyMessage + "]");
                     return false;
                 }
             }
             catch (Exception e)
             {
-                logger.LogError("Error occurred during closing of data command.", "CloseData", 407);
-                logger.LogException(e, "CloseData", 408);
+                logger.LogError("Error occurred during closing of data command.");
+                logger.LogException(e);
                 return false;
             }
 
             if (replyMessage == null)
             {
-                logger.LogWarning("Server returned empty response for closing data", "CloseData", 415);
+                logger.LogWarning("Server returned empty response for closing data");
                 replyMessage = string.Empty;
                 return false;
             }
@@ -481,8 +481,8 @@ namespace BrinoRia
             }
             catch (Exception e)
             {
-                logger.LogError("Error occurred when closing write stream", "Close", 431);
-                logger.LogException(e, "Close", 432);
+                logger.LogError("Error occurred when closing write stream");
+                logger.LogException(e);
             }
 
             reader?.Close();
@@ -515,8 +515,8 @@ namespace BrinoRia
             }
             catch (Exception e)
             {
-                logger.LogError("Failed to write SMTP mail data over network!", "FlushBuffer2", 461);
-                logger.LogException(e, "FlushBuffer2", 462);
+                logger.LogError("Failed to write SMTP mail data over network!");
+                logger.LogException(e);
                 dataRelayError = true;
                 dataRelayException = e;
                 return false;
