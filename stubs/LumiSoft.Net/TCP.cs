@@ -147,7 +147,7 @@ namespace LumiSoft.Net.TCP
         private readonly List<T> m_pSessions = new List<T>();
         private readonly List<TcpListener> m_pListeners = new List<TcpListener>();
         private CancellationTokenSource m_pCancel;
-        private MOCK_TCP_Server_Status m_StartStatus = MOCK_TCP_Server_Status.SUCCESS;
+        private TCP_Server_Status m_StartStatus = TCP_Server_Status.SUCCESS;
 
         public IPBindInfo[] Bindings { get; set; }
         public int MaxConnections { get; set; }
@@ -177,9 +177,9 @@ namespace LumiSoft.Net.TCP
             {
                 m_StartStatus = (x as SocketException)?.SocketErrorCode switch
                 {
-                    SocketError.AddressAlreadyInUse => MOCK_TCP_Server_Status.ERROR_PORT,
-                    SocketError.AddressNotAvailable => MOCK_TCP_Server_Status.ERROR_HOSTNAME,
-                    _ => MOCK_TCP_Server_Status.ERROR_OTHER
+                    SocketError.AddressAlreadyInUse => TCP_Server_Status.ERROR_PORT,
+                    SocketError.AddressNotAvailable => TCP_Server_Status.ERROR_HOSTNAME,
+                    _ => TCP_Server_Status.ERROR_OTHER
                 };
                 CloseListeners();
                 return;
@@ -192,7 +192,7 @@ namespace LumiSoft.Net.TCP
                 CancellationToken token = m_pCancel.Token;
                 Task.Run(() => AcceptLoop(listener, binding, token));
             }
-            m_StartStatus = MOCK_TCP_Server_Status.SUCCESS;
+            m_StartStatus = TCP_Server_Status.SUCCESS;
             IsRunning = true;
         }
 
@@ -203,7 +203,7 @@ namespace LumiSoft.Net.TCP
             IsRunning = false;
         }
 
-        public MOCK_TCP_Server_Status GetStartStatus() => m_StartStatus;
+        public TCP_Server_Status GetStartStatus() => m_StartStatus;
 
         private void CloseListeners()
         {

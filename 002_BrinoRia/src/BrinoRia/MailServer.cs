@@ -173,17 +173,17 @@ namespace BrinoRia
                     _pop3Server.Start();
 
                     // Check start status
-                    MOCK_TCP_Server_Status pStartStatus = _pop3Server.GetStartStatus();
+                    TCP_Server_Status pStartStatus = _pop3Server.GetStartStatus();
 
                     _logger.LogError($"POP3 server status: {pStartStatus}");
-                    if (pStartStatus != MOCK_TCP_Server_Status.SUCCESS)
+                    if (pStartStatus != TCP_Server_Status.SUCCESS)
                     {
                         _logger.LogError("Error starting POP3 server");
                         switch (pStartStatus)
                         {
-                            case MOCK_TCP_Server_Status.ERROR_HOSTNAME:
+                            case TCP_Server_Status.ERROR_HOSTNAME:
                                 return ServerResult.WrongAddress;
-                            case MOCK_TCP_Server_Status.ERROR_PORT:
+                            case TCP_Server_Status.ERROR_PORT:
                                 return ServerResult.POP3PortInUse;
                             default:
                                 return ServerResult.OtherError;
@@ -258,19 +258,19 @@ namespace BrinoRia
                     _smtpServer.Start();
 
                     // Check start status
-                    MOCK_TCP_Server_Status sStartStatus = _smtpServer.GetStartStatus();
+                    TCP_Server_Status sStartStatus = _smtpServer.GetStartStatus();
 
                     _logger.LogError($"SMTP server status: {sStartStatus}");
-                    if (sStartStatus != MOCK_TCP_Server_Status.SUCCESS)
+                    if (sStartStatus != TCP_Server_Status.SUCCESS)
                     {
                         _logger.LogError("Error starting SMTP server");
                         StopPOP3Server();
 
                         switch (sStartStatus)
                         {
-                            case MOCK_TCP_Server_Status.ERROR_HOSTNAME:
+                            case TCP_Server_Status.ERROR_HOSTNAME:
                                 return ServerResult.WrongAddress;
-                            case MOCK_TCP_Server_Status.ERROR_PORT:
+                            case TCP_Server_Status.ERROR_PORT:
                                 return ServerResult.SMTPPortInUse;
                             default:
                                 return ServerResult.OtherError;

@@ -4,12 +4,12 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace LumiSoft.Net.TCP
 {
-    #region enum MOCK_TCP_Server_Status
+    #region enum TCP_Server_Status
 
     /// <summary>
-    ///  MOCK TCP Server Status Enumerates...
+    ///  Start status of a TCP server.
     /// </summary>
-    public enum MOCK_TCP_Server_Status
+    public enum TCP_Server_Status
     {
         /// <summary>
         ///  SUCCESS
