@@ -37,7 +37,7 @@ namespace BrinoRia
         public Logger()
         {
             LogLevel = LogLevels.Debug;
-            _logFileName = "all.log"; ;
+            _logFileName = "all.log";
             _loggerLock = new object();
         }
 

@@ -168,8 +168,7 @@ namespace BrinoRia
                         }
                     }
 
-                    var pBindInfoList = pBindList.ToArray();
-                    _pop3Server.Bindings = pBindInfoList;
+                    _pop3Server.Bindings = pBindList.ToArray();
                     _pop3Server.Start();
 
                     // Check start status
@@ -253,8 +252,7 @@ namespace BrinoRia
                         }
                     }
 
-                    var sBindInfoList = sBindList.ToArray();
-                    _smtpServer.Bindings = sBindInfoList;
+                    _smtpServer.Bindings = sBindList.ToArray();
                     _smtpServer.Start();
 
                     // Check start status
@@ -479,8 +477,7 @@ namespace BrinoRia
 
                 if (!CheckValidMfg(mfg))
                 {
-                    SMTP_Reply rep = new SMTP_Reply(550, "Access denied: Unauthorized client application.");
-                    e.Reply = rep;
+                    e.Reply = new SMTP_Reply(550, "Access denied: Unauthorized client application.");
                     _logger.LogError("Received SMTP request from unauthorized client application");
                     return;
                 }

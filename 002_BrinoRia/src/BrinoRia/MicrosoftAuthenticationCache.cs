@@ -70,9 +70,7 @@ namespace BrinoRia
 
         public static async Task<(bool success, string email, string firstName, string lastName)> AddUserToCache()
         {
-            (bool success, string email, string firstName, string lastName) authInfo = await MicrosoftInteractiveOauth2Login();
-
-            return new (authInfo.success, authInfo.email, authInfo.firstName, authInfo.lastName);
+            return await MicrosoftInteractiveOauth2Login();
         }
         public static async Task<bool> DeleteUsersFromCache(List<string> users)
         {

@@ -277,10 +277,7 @@ namespace BrinoRia
         /// <returns>A bool that indicates whether or not the DELE command succeeded</returns>
         public async Task<bool> DELE(int messageId, string userName)
         {
-            // The initial true is always overwritten by the connect result.
-            bool status = true;
-
-            status = await ConnectExchange(userName);
+            bool status = await ConnectExchange(userName);
             if (status)
             {
                 try

@@ -238,7 +238,7 @@ internal class MicrosoftOauthPOP3RelayClient
                 size = stream.Length;
                 // Asks the server for the message size separately; the result is not used, and
                 // size comes from the stream length above.
-                int bytesReceived = _pop3Client.GetMessageSize(messageId);
+                _pop3Client.GetMessageSize(messageId);
             }
             catch (Exception e)
             {
@@ -264,10 +264,7 @@ internal class MicrosoftOauthPOP3RelayClient
     /// <returns></returns>
     public async Task<bool> DELE(int messageId, string userName)
     {
-        // The initial true is overwritten by the connect result on the next line.
-        bool success = true;
-
-        success = await ConnectExchange(userName);
+        bool success = await ConnectExchange(userName);
         if(success)
         {
             try

@@ -73,7 +73,6 @@ namespace BrinoRia
         public bool Connect()
         {
             // Connect to SMTP server... 
-            int port = SmtpPort;
             string domainToConnect = null;
             if (username == null || username == string.Empty)
             {
@@ -97,7 +96,7 @@ namespace BrinoRia
             {
                 // Send and receive time out after 120000 ms, two minutes; a ReadLine that waits
                 // longer throws and the step fails.
-                client = new TcpClient(domainToConnect, port) { SendTimeout = 120000, ReceiveTimeout = 120000 };
+                client = new TcpClient(domainToConnect, SmtpPort) { SendTimeout = 120000, ReceiveTimeout = 120000 };
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 networkStream = client.GetStream();
                 reader = new System.IO.StreamReader(networkStream, Encoding.ASCII);

@@ -52,22 +52,19 @@ namespace BrinoRia
             // A null argument restores the default rather than keeping the current value.
             if (cmty != null)
             {
-                string nc = cmty;
-                Community = nc;
+                Community = cmty;
             }
             else
                 Community = "public";
             if (to != null)
             {
-                int nt = (int)to;
-                Timeout = nt;
+                Timeout = (int)to;
             }
             else Timeout = 1000;
 
             if (prt != null)
             {
-                int np = (int)prt;
-                Port = np;
+                Port = (int)prt;
             }
             else Port = 161;
 
@@ -84,14 +81,13 @@ namespace BrinoRia
             string deviceDescr = "";
             try
             {
-                var version = Ver;
                 IPEndPoint endpoint = new IPEndPoint(remoteIp, Port);
                 OctetString community = new OctetString(Community);
 
                 // Timeout is in milliseconds; a timeout or any other failure lands in the catch
                 // and yields an empty result.
                 IList<Variable> result = Messenger.Get(
-                    version,
+                    Ver,
                     endpoint,
                     community,
                     new List<Variable> {
