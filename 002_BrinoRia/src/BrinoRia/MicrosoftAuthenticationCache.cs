@@ -76,12 +76,12 @@ namespace BrinoRia
         {
             if (_app != null)
             {
-                var imapconnections = await _app.GetAccountsAsync();
-                foreach (IAccount connection in imapconnections)
+                var accounts = await _app.GetAccountsAsync();
+                foreach (IAccount account in accounts)
                 {
                     // Matches on exact, case-sensitive Username; names not in the cache are
                     // ignored. Returns true even when nothing was removed.
-                    if (users.Contains(connection.Username)) await _app.RemoveAsync(connection);
+                    if (users.Contains(account.Username)) await _app.RemoveAsync(account);
                 }
                 return true;
             }
@@ -185,16 +185,16 @@ namespace BrinoRia
             string? accessToken = null;
             if (_app != null)
             {
-                IEnumerable<IAccount> imapconnections = await _app.GetAccountsAsync();
+                IEnumerable<IAccount> accounts = await _app.GetAccountsAsync();
 
                 IAccount? requestedAccount = null;
-                foreach (IAccount connection in imapconnections)
+                foreach (IAccount account in accounts)
                 {
                     // Takes the first account whose Username matches exactly. If none matches, the
                     // method returns null.
-                    if (connection.Username == username)
+                    if (account.Username == username)
                     {
-                        requestedAccount = connection;
+                        requestedAccount = account;
                         break;
                     }
                 }
@@ -223,14 +223,14 @@ namespace BrinoRia
             string? accessToken = null;
             if (_app != null)
             {
-                IEnumerable<IAccount> imapconnections = await _app.GetAccountsAsync();
+                IEnumerable<IAccount> accounts = await _app.GetAccountsAsync();
 
                 IAccount? requestedAccount = null;
-                foreach (IAccount connection in imapconnections)
+                foreach (IAccount account in accounts)
                 {
-                    if (connection.Username == username)
+                    if (account.Username == username)
                     {
-                        requestedAccount = connection;
+                        requestedAccount = account;
                         break;
                     }
                 }

@@ -76,9 +76,9 @@ namespace BrinoRia
         /// <returns>Manufacturer</returns>
 		public static string GetEntMfg(IPAddress remoteIp)
         {
-            const string id_hrDeviceDescr = ".1.3.6.1.4.1.2699.1.2.1.2.1.1.3.1"; // Pulled from DUMP: might be different than other devices.
+            const string id_ppmPrinterIEEE1284DeviceId = ".1.3.6.1.4.1.2699.1.2.1.2.1.1.3.1"; // Pulled from DUMP: might be different than other devices.
             string retval = "";
-            string deviceDescr = "";
+            string deviceId = "";
             try
             {
                 IPEndPoint endpoint = new IPEndPoint(remoteIp, Port);
@@ -91,30 +91,30 @@ namespace BrinoRia
                     endpoint,
                     community,
                     new List<Variable> {
-                            new Variable(new ObjectIdentifier(id_hrDeviceDescr)),
+                            new Variable(new ObjectIdentifier(id_ppmPrinterIEEE1284DeviceId)),
                     },
                     Timeout);
                 // Only the first returned variable is parsed.
                 foreach (Variable variable in result)
                 {
                     // ... Process first variable
-                    deviceDescr = variable.Data.ToString();
+                    deviceId = variable.Data.ToString();
                     string findText = "MFG:";
                     // The search is case-sensitive; "MFG:" is tried first, then "MANUFACTURER:".
-                    int begin = deviceDescr.IndexOf(findText, 0);
+                    int begin = deviceId.IndexOf(findText, 0);
                     if (begin < 0)
                     {
                         findText = "MANUFACTURER:";
-                        begin = deviceDescr.IndexOf(findText, 0);
+                        begin = deviceId.IndexOf(findText, 0);
                     }
                     if (begin < 0)
                         break;
-                    int end = deviceDescr.IndexOf(";", begin + findText.Length);
+                    int end = deviceId.IndexOf(";", begin + findText.Length);
                     if (end < 0)
                         break;
                     // Takes the text between the tag and the next ';' as is, spaces included. For
                     // example, "MFG:ABC;MDL:X1;" gives "ABC".
-                    retval = deviceDescr.Substring(begin + findText.Length, end - (begin + findText.Length));
+                    retval = deviceId.Substring(begin + findText.Length, end - (begin + findText.Length));
 
                     break;
                 }
