@@ -16,12 +16,12 @@ internal class MicrosoftOauthPOP3RelayClient
     internal static int DEFAULT_POP3_PORT = 995;
     internal static string POP3_HOST = "outlook.office365.com";
     private Logger logger = new Logger();
-    private MailKit.Net.Pop3.Pop3Client _pop3Client;
+    private Pop3Client _pop3Client;
     private string? _accessToken;
 
     public MicrosoftOauthPOP3RelayClient()
     {
-        _pop3Client = new MailKit.Net.Pop3.Pop3Client();
+        _pop3Client = new Pop3Client();
         // The timeout is in milliseconds: 300000 ms is 5 minutes per network operation.
         _pop3Client.Timeout = DEFAULT_POP3_CONNECTION_TIMEOUT;
         logger.SetLogFileName("libMsMailClient");

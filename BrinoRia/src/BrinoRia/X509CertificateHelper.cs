@@ -12,7 +12,7 @@ namespace BrinoRia
             const string CERT_NAME = "Self-Signed-Cert";
 
             using ECDsa ecdsa = ECDsa.Create(ECCurve.CreateFromValue(CURVE));
-            CertificateRequest request = new CertificateRequest($"CN={CERT_NAME}", ecdsa, System.Security.Cryptography.HashAlgorithmName.SHA256);
+            CertificateRequest request = new CertificateRequest($"CN={CERT_NAME}", ecdsa, HashAlgorithmName.SHA256);
             // Marked critical, and allows digital signature only.
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
 
